@@ -129,7 +129,7 @@ namespace BidKingVisibleProbe
         private static string? EarlyBattleHandlerOneRefTargetName(nint method)
         {
             Plugin? plugin = _instance;
-            if (plugin == null || method == nint.Zero) {
+            if (plugin == null || method == IntPtr.Zero) {
                 return null;
             }
             // The name table is shared state read from game threads, so the lookup happens under
@@ -230,7 +230,7 @@ namespace BidKingVisibleProbe
                 // pointer stays zero, and the probe is then expected to come back null.
                 nint arg0 = __args != null && __args.Length > 0
                     ? TryGetIl2CppObjectPointer(__args[0])
-                    : nint.Zero;
+                    : IntPtr.Zero;
                 string instanceClass = TryReadObjectClassName(instance) ?? "";
                 Dictionary<string, object>? handlerContext = null;
                 bool contextAccepted = false;
@@ -915,6 +915,22 @@ namespace BidKingVisibleProbe
                 ["anchored"] = anchored,
                 ["selectable"] = selectable && anchored,
             });
+        }
+
+        private static void WarehouseAddItemHook(nint instance, nint arg0, nint method)
+        {
+        }
+
+        private static void DealSkillDataHook(nint instance, nint arg0, nint method)
+        {
+        }
+
+        private static void DealSkillMoveNextHook(nint stateMachine, nint method)
+        {
+        }
+
+        private static void EnterRoundMoveNextHook(nint stateMachine, nint method)
+        {
         }
     }
 }

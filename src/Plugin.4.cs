@@ -1012,5 +1012,28 @@ namespace BidKingVisibleProbe
         {
             return Marshal.ReadIntPtr(pointer, offset);
         }
+
+        private static int ReadInt32At(IntPtr pointer, int offset)
+        {
+            return Marshal.ReadInt32(pointer, offset);
+        }
+
+        private static long ReadInt64At(IntPtr pointer, int offset)
+        {
+            return Marshal.ReadInt64(pointer, offset);
+        }
+
+        private static byte ReadByteAt(IntPtr pointer, int offset)
+        {
+            return Marshal.ReadByte(pointer, offset);
+        }
+
+        /// <summary>
+        /// Formats an address as "0x" and lowercase hex, the form ParsePtrString reads back.
+        /// </summary>
+        private static string PtrString(IntPtr pointer)
+        {
+            return "0x" + pointer.ToInt64().ToString("x");
+        }
     }
 }

@@ -852,7 +852,7 @@ public sealed partial class Plugin : BasePlugin
                     continue;
                 }
 
-                var typeName = ReadRuntimeClassQualifiedName(klass);
+                var typeName = TryReadClassQualifiedNameFromClassPointer(klass);
                 if (string.IsNullOrEmpty(typeName))
                 {
                     continue;
@@ -983,5 +983,47 @@ public sealed partial class Plugin : BasePlugin
         }
 
         return score;
+    }
+
+    /// <summary>
+    /// Walks the images' classes for the one whose qualified name is namespace.name, or null.
+    /// </summary>
+    private static RuntimeClassMatch? FindRuntimeClass(List<RuntimeImageInfo> images, string namespaceName, string className)
+    {
+        var wanted = QualifiedRuntimeName(namespaceName, className);
+        foreach (var image in images)
+        {
+            var classCount = image.ClassCount > 0 ? image.ClassCount : TryGetImageClassCount(image.Image);
+            for (var index = 0; index < classCount; index++)
+            {
+                var klass = Il2CppNative.ImageGetClass(image.Image, (UIntPtr)index);
+                if (klass != IntPtr.Zero && string.Equals(TryReadClassQualifiedNameFromClassPointer(klass), wanted, StringComparison.Ordinal))
+                {
+                    return new RuntimeClassMatch { Image = image, Class = klass };
+                }
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// The hero id range that PlausibleStaticContextValueBonus also uses: 1 to 10,000.
+    /// </summary>
+    private static bool IsKnownRuntimeHeroCid(int heroCid)
+    {
+        return heroCid is >= 1 and <= 10_000;
+    }
+
+    private static void WriteStaticRuntimeContextSnapshot(string reason)
+    {
+    }
+
+    private static void WriteMapCandidateTimelineSnapshot(string label)
+    {
+    }
+
+    private static void WriteHeroCandidateTimelineSnapshot(string label)
+    {
     }
 }

@@ -106,7 +106,7 @@ public sealed partial class Plugin : BasePlugin
                 Image = image,
                 Name = name,
                 ClassCount = TryGetImageClassCount(image),
-                ScriptsCandidate = IsScriptsImage(name),
+                ScriptsCandidate = IsContextScanAssembly(name),
             });
         }
         return output;
@@ -232,7 +232,7 @@ public sealed partial class Plugin : BasePlugin
                     Image = image,
                     Name = assemblyName,
                     ClassCount = 0,
-                    ScriptsCandidate = IsScriptsImage(assemblyName),
+                    ScriptsCandidate = IsContextScanAssembly(assemblyName),
                 }))
                 {
                     continue;
@@ -289,7 +289,7 @@ public sealed partial class Plugin : BasePlugin
         int classIndex,
         nint klass)
     {
-        var typeName = ReadRuntimeClassQualifiedName(klass);
+        var typeName = TryReadClassQualifiedNameFromClassPointer(klass);
         // A class whose qualified name can't be read is dropped, since every later step matches
         // against that name.
         if (string.IsNullOrEmpty(typeName))
@@ -1205,5 +1205,77 @@ public sealed partial class Plugin : BasePlugin
             return "[" + string.Join(",", parts) + "]";
         }
         return ToJson(value.ToString());
+    }
+
+    /// <summary>
+    /// Reads a NUL-terminated native string; a zero pointer gives null.
+    /// </summary>
+    private static string? ReadAnsi(IntPtr pointer)
+    {
+        return pointer == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(pointer);
+    }
+
+    /// <summary>
+    /// Converts a native size to int, capping it at int.MaxValue.
+    /// </summary>
+    private static int SafeSizeT(nuint value)
+    {
+        return value > int.MaxValue ? int.MaxValue : (int)value;
+    }
+
+    private static int TryGetImageClassCount(IntPtr image)
+    {
+        try
+        {
+            return SafeSizeT(Il2CppNative.ImageGetClassCount(image));
+        }
+        catch
+        {
+            return 0;
+        }
+    }
+
+    private static bool IsCandidateImage(RuntimeImageInfo image)
+    {
+        return image.ScriptsCandidate;
+    }
+
+    private static string QualifiedRuntimeName(string namespaceName, string className)
+    {
+        return string.IsNullOrEmpty(namespaceName) ? className : namespaceName + "." + className;
+    }
+
+    /// <summary>
+    /// Escapes quotes, backslashes and control characters for ToJson.
+    /// </summary>
+    private static string EscapeJson(string value)
+    {
+        var builder = new StringBuilder(value.Length + 8);
+        foreach (var c in value)
+        {
+            switch (c)
+            {
+                case '"': builder.Append("\\\""); break;
+                case '\\': builder.Append("\\\\"); break;
+                case '\n': builder.Append("\\n"); break;
+                case '\r': builder.Append("\\r"); break;
+                case '\t': builder.Append("\\t"); break;
+                default:
+                    if (c < ' ')
+                    {
+                        builder.Append("\\u").Append(((int)c).ToString("x4"));
+                    }
+                    else
+                    {
+                        builder.Append(c);
+                    }
+                    break;
+            }
+        }
+        return builder.ToString();
+    }
+
+    private static void WriteContextCandidateScan(string label)
+    {
     }
 }

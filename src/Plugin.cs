@@ -162,12 +162,32 @@ public sealed partial class Plugin : BasePlugin
     private long _probeSessionStartedAtMs;
     private long _lastNativeMapFirstSeenAtMs;
     private long _lastNativeMapFirstSeenLatencyMs;
+    private string? _probeSessionId;
+    /// <summary>
+    /// The cached battle handler and what the last context snapshot made of it; read and written
+    /// under Sync.
+    /// </summary>
+    private IntPtr _lastBattleHandlerThis;
+    private string _lastBattleHandlerContextSignature = "";
+    private string _lastBattleHandlerCacheStatus = "";
+    private string? _firstBattleHandlerSeenReason;
+    private string _lastNativeMapFirstSeenKey = "";
+    private string _lastNativeMapFirstSeenReason = "";
+    /// <summary>
+    /// Filled by the runtime snapshot and read under Sync: the hook targets by key, the learned
+    /// payload field offsets (class name to field name to offset), and the MethodInfo pointers
+    /// that the early battle-handler detour answers for, with their method names.
+    /// </summary>
+    private readonly Dictionary<string, ResolvedRuntimeMethod?> _resolvedRuntimeMethods = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, Dictionary<string, int>> _payloadFieldOffsets = new(StringComparer.Ordinal);
+    private readonly Dictionary<nint, string> _earlyBattleHandlerOneRefMethodNames = new();
     /// <summary>
     /// Read by the worker loop and by WaitForWorkerStop. It is volatile so that a stop requested
     /// from an exit-handler thread is seen without a lock.
     /// </summary>
     private volatile bool _workerStopRequested;
     private Thread? _workerThread;
+    private readonly ManualResetEventSlim _workerStop = new(false);
 
     /// <summary>
     /// Order matters here: the instance and session come first, then the log, then the event
@@ -967,5 +987,21 @@ public sealed partial class Plugin : BasePlugin
                 ["message"] = $"{ex.GetType().Name}: {ex.Message}",
             });
         }
+    }
+
+    private static void TryInstallEarlyBattleHandlerNativeDetour()
+    {
+    }
+
+    private static void TryPatchByName(Plugin plugin, string typeName, string methodName, string key, ref int installed, List<string> errors)
+    {
+    }
+
+    private static void TryInstallDealSkillDataHarmonyPatches()
+    {
+    }
+
+    private static void TryInstallEarlyBattleHandlerHarmonyPatches()
+    {
     }
 }
