@@ -19,6 +19,7 @@ public sealed class HostRun
     public string ConfigHome { get; } = Directory.CreateTempSubdirectory("probe-config-").FullName;
     public Dictionary<string, string> Environment { get; } = new();
     public string? ModeFileText { get; init; }
+    public string ScenarioPath { get; init; } = Path.Combine(RepoRoot, "examples", "scenario.json");
 
     public string LogPath => Path.Combine(DataHome, "com.garratix.assistant", "runtime-capture", "bidking-bepinex-visible-probe.jsonl");
 
@@ -34,6 +35,7 @@ public sealed class HostRun
         var hostDll = Path.Combine(RepoRoot, "examples", "Host", "bin", Configuration(), "net10.0", "Host.dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(hostDll);
+        start.ArgumentList.Add(ScenarioPath);
         start.ArgumentList.Add(seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
         start.Environment["XDG_DATA_HOME"] = DataHome;
         start.Environment["XDG_CONFIG_HOME"] = ConfigHome;
