@@ -279,77 +279,7 @@ namespace BidKingVisibleProbe
                 // owner. The owner is the object that the quality-row and owner scans later read
                 // from.
                 Dictionary<string, object>? probe = TryReadGameSkillDataProbe(arg0, instance);
-                if (probe != null) {
-                    payload["gameSkillDataProbe"] = probe;
-                    // An accepted probe is tagged as GameSkillData, and its parsed fields are
-                    // promoted to the top level. Keys the probe lacks are skipped, not defaulted.
-                    if (probe.TryGetValue("accepted", out object? acceptedValue) && acceptedValue is bool accepted && accepted) {
-                        payload["payloadKind"] = "GameSkillData";
-                        CopyProbeField(probe, payload, "skillCid");
-                        CopyProbeField(probe, payload, "heroCid");
-                        CopyProbeField(probe, payload, "mapCid");
-                        CopyProbeField(probe, payload, "itemCid");
-                        CopyProbeField(probe, payload, "castRound");
-                        CopyProbeField(probe, payload, "hitItemTotalPrice");
-                        CopyProbeField(probe, payload, "aggregateValue");
-                        CopyProbeField(probe, payload, "aggregateValueOffset");
-                        CopyProbeField(probe, payload, "aggregateValueSource");
-                        CopyProbeField(probe, payload, "aggregateDecimalValue");
-                        CopyProbeField(probe, payload, "aggregateValueKind");
-                        CopyProbeField(probe, payload, "aggregateDecimalSource");
-                        CopyProbeField(probe, payload, "aggregateDecimalCandidates");
-                        CopyProbeField(probe, payload, "aggregateOwnerOffset");
-                        CopyProbeField(probe, payload, "aggregateCandidateOffsets");
-                        CopyProbeField(probe, payload, "ownerQualityRows");
-                        CopyProbeField(probe, payload, "hitItemTypes");
-                        CopyProbeField(probe, payload, "hitItemQualities");
-                        CopyProbeField(probe, payload, "boxes");
-                    } else if (IsAggregateBattleToolSkillProbe(probe)) {
-                        payload["payloadKind"] = "GameSkillDataAggregateCandidate";
-                        payload["aggregateDiagnosticOnly"] = true;
-                        payload["aggregateToolKind"] = AggregateBattleToolKind(probe);
-                        CopyProbeField(probe, payload, "skillCid");
-                        CopyProbeField(probe, payload, "heroCid");
-                        CopyProbeField(probe, payload, "mapCid");
-                        CopyProbeField(probe, payload, "itemCid");
-                        CopyProbeField(probe, payload, "castRound");
-                        CopyProbeField(probe, payload, "hitItemTotalPrice");
-                        CopyProbeField(probe, payload, "aggregateValue");
-                        CopyProbeField(probe, payload, "aggregateValueOffset");
-                        CopyProbeField(probe, payload, "aggregateValueSource");
-                        CopyProbeField(probe, payload, "aggregateDecimalValue");
-                        CopyProbeField(probe, payload, "aggregateValueKind");
-                        CopyProbeField(probe, payload, "aggregateDecimalSource");
-                        CopyProbeField(probe, payload, "aggregateDecimalCandidates");
-                        CopyProbeField(probe, payload, "aggregateCandidateOffsets");
-                        CopyProbeField(probe, payload, "hitBoxList");
-                        CopyProbeField(probe, payload, "hitItemTypeList");
-                        CopyProbeField(probe, payload, "hitItemQualityList");
-                        CopyProbeField(probe, payload, "hitItemTypes");
-                        CopyProbeField(probe, payload, "hitItemQualities");
-                        CopyProbeField(probe, payload, "boxCount");
-                        CopyProbeField(probe, payload, "boxes");
-                        AddAggregateSkillRawDiagnostics(payload, instance, "harmony_instance", arg0, probe);
-                    }
-                } else {
-                    // A null probe is recorded as rejected, with the address that failed. That
-                    // placeholder is then dropped by the write gate below, because it is neither
-                    // accepted nor a candidate.
-                    payload["gameSkillDataProbe"] = new Dictionary<string, object> {
-                        ["accepted"] = false,
-                        ["rejectReason"] = "skill_data_pointer_missing",
-                        ["address"] = PtrString(arg0),
-                    };
-                }
-                // The gate repeats the accepted test here because the branch above only decided
-                // which fields to copy. Nothing is written unless one of these two conditions
-                // holds.
-                bool probeAccepted = probe != null
-                                     && probe.TryGetValue("accepted", out object? probeAcceptedValue)
-                                     && probeAcceptedValue is bool probeBool
-                                     && probeBool;
-                bool aggregateDiagnosticCandidate = IsAggregateBattleToolSkillProbe(probe);
-                if (probeAccepted || aggregateDiagnosticCandidate) {
+                if (AddGameSkillDataProbeFields(payload, probe, instance, "harmony_instance", arg0)) {
                     WriteJson("probe_target_hit", payload);
                 }
             } catch (Exception exc) {
@@ -359,6 +289,92 @@ namespace BidKingVisibleProbe
                 });
             }
             return true;
+        }
+
+        /// <summary>
+        /// Adds a GameSkillData probe to a hit payload: an accepted probe has its parsed fields
+        /// promoted, an aggregate-tool candidate its aggregate fields and raw diagnostics, and a null
+        /// probe a rejected placeholder. Returns the write gate: accepted, or an aggregate-tool
+        /// candidate, so ordinary skill calls produce no log lines.
+        /// </summary>
+        private static bool AddGameSkillDataProbeFields(
+            Dictionary<string, object> payload,
+            Dictionary<string, object>? probe,
+            nint instance,
+            string ownerLabel,
+            nint arg0)
+        {
+            if (probe != null) {
+                payload["gameSkillDataProbe"] = probe;
+                // An accepted probe is tagged as GameSkillData, and its parsed fields are
+                // promoted to the top level. Keys the probe lacks are skipped, not defaulted.
+                if (probe.TryGetValue("accepted", out object? acceptedValue) && acceptedValue is bool accepted && accepted) {
+                    payload["payloadKind"] = "GameSkillData";
+                    CopyProbeField(probe, payload, "skillCid");
+                    CopyProbeField(probe, payload, "heroCid");
+                    CopyProbeField(probe, payload, "mapCid");
+                    CopyProbeField(probe, payload, "itemCid");
+                    CopyProbeField(probe, payload, "castRound");
+                    CopyProbeField(probe, payload, "hitItemTotalPrice");
+                    CopyProbeField(probe, payload, "aggregateValue");
+                    CopyProbeField(probe, payload, "aggregateValueOffset");
+                    CopyProbeField(probe, payload, "aggregateValueSource");
+                    CopyProbeField(probe, payload, "aggregateDecimalValue");
+                    CopyProbeField(probe, payload, "aggregateValueKind");
+                    CopyProbeField(probe, payload, "aggregateDecimalSource");
+                    CopyProbeField(probe, payload, "aggregateDecimalCandidates");
+                    CopyProbeField(probe, payload, "aggregateOwnerOffset");
+                    CopyProbeField(probe, payload, "aggregateCandidateOffsets");
+                    CopyProbeField(probe, payload, "ownerQualityRows");
+                    CopyProbeField(probe, payload, "hitItemTypes");
+                    CopyProbeField(probe, payload, "hitItemQualities");
+                    CopyProbeField(probe, payload, "boxes");
+                } else if (IsAggregateBattleToolSkillProbe(probe)) {
+                    payload["payloadKind"] = "GameSkillDataAggregateCandidate";
+                    payload["aggregateDiagnosticOnly"] = true;
+                    payload["aggregateToolKind"] = AggregateBattleToolKind(probe);
+                    CopyProbeField(probe, payload, "skillCid");
+                    CopyProbeField(probe, payload, "heroCid");
+                    CopyProbeField(probe, payload, "mapCid");
+                    CopyProbeField(probe, payload, "itemCid");
+                    CopyProbeField(probe, payload, "castRound");
+                    CopyProbeField(probe, payload, "hitItemTotalPrice");
+                    CopyProbeField(probe, payload, "aggregateValue");
+                    CopyProbeField(probe, payload, "aggregateValueOffset");
+                    CopyProbeField(probe, payload, "aggregateValueSource");
+                    CopyProbeField(probe, payload, "aggregateDecimalValue");
+                    CopyProbeField(probe, payload, "aggregateValueKind");
+                    CopyProbeField(probe, payload, "aggregateDecimalSource");
+                    CopyProbeField(probe, payload, "aggregateDecimalCandidates");
+                    CopyProbeField(probe, payload, "aggregateCandidateOffsets");
+                    CopyProbeField(probe, payload, "hitBoxList");
+                    CopyProbeField(probe, payload, "hitItemTypeList");
+                    CopyProbeField(probe, payload, "hitItemQualityList");
+                    CopyProbeField(probe, payload, "hitItemTypes");
+                    CopyProbeField(probe, payload, "hitItemQualities");
+                    CopyProbeField(probe, payload, "boxCount");
+                    CopyProbeField(probe, payload, "boxes");
+                    AddAggregateSkillRawDiagnostics(payload, instance, ownerLabel, arg0, probe);
+                }
+            } else {
+                // A null probe is recorded as rejected, with the address that failed. That
+                // placeholder is then dropped by the write gate below, because it is neither
+                // accepted nor a candidate.
+                payload["gameSkillDataProbe"] = new Dictionary<string, object> {
+                    ["accepted"] = false,
+                    ["rejectReason"] = "skill_data_pointer_missing",
+                    ["address"] = PtrString(arg0),
+                };
+            }
+            // The gate repeats the accepted test here because the branch above only decided
+            // which fields to copy. Nothing is written unless one of these two conditions
+            // holds.
+            bool probeAccepted = probe != null
+                                 && probe.TryGetValue("accepted", out object? probeAcceptedValue)
+                                 && probeAcceptedValue is bool probeBool
+                                 && probeBool;
+            bool aggregateDiagnosticCandidate = IsAggregateBattleToolSkillProbe(probe);
+            return probeAccepted || aggregateDiagnosticCandidate;
         }
 
         /// <summary>
@@ -917,20 +933,233 @@ namespace BidKingVisibleProbe
             });
         }
 
+        /// <summary>
+        /// Replacement for WareHouseData.AddItem. It probes the grid item before the original and
+        /// the warehouse's accepted items after it, and logs one entry per call.
+        /// </summary>
         private static void WarehouseAddItemHook(nint instance, nint arg0, nint method)
         {
+            Dictionary<string, object>? payload = null;
+            try {
+                payload = new Dictionary<string, object> {
+                    ["target"] = "warehouse_add_item",
+                    ["methodName"] = "AddItem",
+                    ["hookMode"] = "method_entry_detour",
+                    ["instance"] = PtrString(instance),
+                    ["arg0"] = PtrString(arg0),
+                    ["methodArg"] = PtrString(method),
+                    ["instanceClass"] = TryReadObjectClassName(instance) ?? "",
+                    ["arg0Class"] = TryReadObjectClassName(arg0) ?? "",
+                    ["battleGridItemProbe"] = TryReadBattleGridItemProbe(arg0) ?? new Dictionary<string, object?> {
+                        ["accepted"] = false,
+                        ["rejectReason"] = "arg0_pointer_missing",
+                        ["address"] = PtrString(arg0),
+                    },
+                };
+                AddPointerDiagnostics(payload, instance, arg0, method);
+            } catch (Exception exc) {
+                payload = null;
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "warehouse_add_item_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+            _instance?._warehouseAddItemOriginal?.Invoke(instance, arg0, method);
+            if (payload == null) {
+                return;
+            }
+            try {
+                List<Dictionary<string, object?>> itemsAfter = FindBattleGridItemCandidates(instance, AggregateBattleToolOwnerScanBytes);
+                payload["warehouseItemCountAfter"] = itemsAfter.Count;
+                payload["warehouseItemsAfter"] = itemsAfter;
+                WriteJson("probe_target_hit", payload);
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "warehouse_add_item_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
         }
 
+        /// <summary>
+        /// Replacement for Battle_Handler.DealSkillData. It reads the handler context and the skill
+        /// probe before the original and logs them under the same gate as the Harmony prefix.
+        /// </summary>
         private static void DealSkillDataHook(nint instance, nint arg0, nint method)
         {
+            try {
+                bool contextAccepted = TryRememberAndWriteBattleHandlerContext(
+                    new BattleHandlerSelection {
+                        Timing = "native_before_original",
+                        Source = "native_method_instance",
+                        HandlerThis = instance,
+                    },
+                    "deal_skill_data_native",
+                    out Dictionary<string, object>? handlerContext);
+                Dictionary<string, object> payload = new Dictionary<string, object> {
+                    ["target"] = "deal_skill_data",
+                    ["methodName"] = "DealSkillData",
+                    ["hookMode"] = "method_entry_detour",
+                    ["instance"] = PtrString(instance),
+                    ["arg0"] = PtrString(arg0),
+                    ["methodArg"] = PtrString(method),
+                    ["handlerContextAccepted"] = contextAccepted,
+                    ["instanceClass"] = TryReadObjectClassName(instance) ?? "",
+                    ["arg0Class"] = TryReadObjectClassName(arg0) ?? "",
+                };
+                AddHandlerContextFields(payload, handlerContext, contextAccepted);
+                AddPointerDiagnostics(payload, instance, arg0, method);
+                if (AddGameSkillDataProbeFields(payload, TryReadGameSkillDataProbe(arg0, instance), instance, "native_instance", arg0)) {
+                    WriteJson("probe_target_hit", payload);
+                }
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "deal_skill_data_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+            _instance?._dealSkillDataOriginal?.Invoke(instance, arg0, method);
         }
 
+        /// <summary>
+        /// Replacement for DealSkillDataAsync's state-machine MoveNext. The handler is captured from
+        /// the state machine before and after the original, each accepted capture is remembered,
+        /// and one capture is chosen for the entry, which follows the DealSkillData gate.
+        /// </summary>
         private static void DealSkillMoveNextHook(nint stateMachine, nint method)
         {
+            ResolvedRuntimeMethod? resolved = ResolveRuntimeMethod("deal_skill_data_async_movenext");
+            int skillDataOffset = resolved?.SkillDataFieldOffset ?? -1;
+            int thisOffset = resolved?.ThisFieldOffset ?? -1;
+            nint skillData = IntPtr.Zero;
+            BattleHandlerSelection before = BattleHandlerSelection.Missing();
+            bool beforeAccepted = false;
+            Dictionary<string, object>? beforeContext = null;
+            try {
+                skillData = ReadIntPtrFieldSafe(stateMachine, skillDataOffset);
+                before = CaptureBattleHandlerSelectionSafe(stateMachine, thisOffset, "movenext_before_original");
+                beforeAccepted = TryRememberAndWriteBattleHandlerContext(before, "movenext_before_original", out beforeContext);
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "deal_skill_movenext_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+            _instance?._dealSkillMoveNextOriginal?.Invoke(stateMachine, method);
+            try {
+                BattleHandlerSelection after = CaptureBattleHandlerSelectionSafe(stateMachine, thisOffset, "movenext_after_original");
+                bool afterAccepted = TryRememberAndWriteBattleHandlerContext(after, "movenext_after_original", out Dictionary<string, object>? afterContext);
+                BattleHandlerSelection selection = SelectBattleHandlerSelection(before, beforeAccepted, after, afterAccepted);
+                Dictionary<string, object>? handlerContext = ReferenceEquals(selection, before) ? beforeContext : afterContext;
+                bool contextAccepted = ReferenceEquals(selection, before) ? beforeAccepted : afterAccepted;
+                Dictionary<string, object> payload = new Dictionary<string, object> {
+                    ["target"] = "deal_skill_data_async_movenext",
+                    ["methodName"] = "MoveNext",
+                    ["hookMode"] = "state_machine_movenext_detour",
+                    ["stateMachine"] = PtrString(stateMachine),
+                    ["stateMachineClass"] = TryReadObjectClassName(stateMachine) ?? "",
+                    ["methodArg"] = PtrString(method),
+                    ["arg0"] = PtrString(skillData),
+                    ["arg0Class"] = TryReadObjectClassName(skillData) ?? "",
+                    ["skillDataFieldOffset"] = skillDataOffset,
+                    ["thisFieldOffset"] = thisOffset,
+                    ["handlerSelectionTiming"] = selection.Timing,
+                    ["handlerSelectionSource"] = selection.Source,
+                    ["handlerThis"] = PtrString(selection.HandlerThis),
+                    ["declaredHandlerThis"] = PtrString(selection.DeclaredHandlerThis),
+                    ["scannedHandlerThis"] = PtrString(selection.ScannedHandlerThis),
+                    ["handlerFieldCandidates"] = selection.FieldCandidates,
+                    ["handlerContextAccepted"] = contextAccepted,
+                };
+                AddHandlerContextFields(payload, handlerContext, contextAccepted);
+                if (AddGameSkillDataProbeFields(payload, TryReadGameSkillDataProbe(skillData, selection.HandlerThis), selection.HandlerThis, "state_machine_handler", skillData)) {
+                    WriteJson("probe_target_hit", payload);
+                }
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "deal_skill_movenext_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
         }
 
+        /// <summary>
+        /// Diagnostic replacement for EnterRound's state-machine MoveNext. It reads the room and map
+        /// the round is entered with, runs the original, and logs the handler's map fields as they
+        /// stand afterwards. The handler is read but not cached.
+        /// </summary>
         private static void EnterRoundMoveNextHook(nint stateMachine, nint method)
         {
+            ResolvedRuntimeMethod? resolved = ResolveRuntimeMethod("enter_round_movenext");
+            int roomId = 0;
+            int mapId = 0;
+            try {
+                roomId = ReadInt32FieldSafe(stateMachine, resolved?.RoomIdFieldOffset ?? -1);
+                mapId = ReadInt32FieldSafe(stateMachine, resolved?.MapIdFieldOffset ?? -1);
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "enter_round_movenext_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+            _instance?._enterRoundMoveNextOriginal?.Invoke(stateMachine, method);
+            try {
+                BattleHandlerSelection selection = CaptureBattleHandlerSelectionSafe(stateMachine, resolved?.ThisFieldOffset ?? -1, "enter_round_after_original");
+                Dictionary<string, object>? handlerContext = TryReadBattleHandlerContextProbe(selection.HandlerThis);
+                Dictionary<string, object> payload = new Dictionary<string, object> {
+                    ["target"] = "enter_round_movenext",
+                    ["methodName"] = "MoveNext",
+                    ["hookMode"] = "enter_round_movenext_diagnostic_detour",
+                    ["diagnosticOnly"] = true,
+                    ["stateMachine"] = PtrString(stateMachine),
+                    ["stateMachineClass"] = TryReadObjectClassName(stateMachine) ?? "",
+                    ["roomId"] = roomId,
+                    ["mapId"] = mapId,
+                    ["handlerThis"] = PtrString(selection.HandlerThis),
+                    ["handlerSelectionSource"] = selection.Source,
+                };
+                if (handlerContext != null) {
+                    payload["handlerContext"] = handlerContext;
+                    CopyContextField(handlerContext, payload, "nativeChosenMapId", "nativeChosenMapId");
+                    CopyContextField(handlerContext, payload, "nativeGameMapId", "nativeGameMapId");
+                    CopyContextField(handlerContext, payload, "nativeGameMatchMapId", "nativeGameMatchMapId");
+                    CopyContextField(handlerContext, payload, "mapFieldDisagreement", "mapFieldDisagreement");
+                }
+                Plugin? plugin = _instance;
+                if (plugin != null) {
+                    plugin._lastEnterRoundMapEmitMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                }
+                WriteJson("probe_target_hit", payload);
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object> {
+                    ["code"] = "enter_round_movenext_hook_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+        }
+
+        /// <summary>
+        /// Nests a handler context in a hit payload and, when it was accepted, promotes its map,
+        /// room and round fields to the top level, as the Harmony prefixes do.
+        /// </summary>
+        private static void AddHandlerContextFields(Dictionary<string, object> payload, Dictionary<string, object>? handlerContext, bool accepted)
+        {
+            if (handlerContext == null) {
+                return;
+            }
+            payload["handlerContext"] = handlerContext;
+            if (!accepted) {
+                return;
+            }
+            CopyContextField(handlerContext, payload, "mapId", "runtimeMapId");
+            CopyContextField(handlerContext, payload, "nativeChosenMapId", "nativeChosenMapId");
+            CopyContextField(handlerContext, payload, "nativeGameMapId", "nativeGameMapId");
+            CopyContextField(handlerContext, payload, "nativeGameMatchMapId", "nativeGameMatchMapId");
+            CopyContextField(handlerContext, payload, "mapFieldDisagreement", "mapFieldDisagreement");
+            CopyContextField(handlerContext, payload, "roomUid", "roomUid");
+            CopyContextField(handlerContext, payload, "curGameUid", "curGameUid");
+            CopyContextField(handlerContext, payload, "roundNum", "runtimeRound");
+            CopyContextField(handlerContext, payload, "curRound", "runtimeCurRound");
         }
     }
 }

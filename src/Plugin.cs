@@ -989,8 +989,95 @@ public sealed partial class Plugin : BasePlugin
         }
     }
 
+    /// <summary>
+    /// One detour serves both early battle-handler targets, which may share native code. Only
+    /// MethodInfo pointers registered in _earlyBattleHandlerOneRefMethodNames are logged by the
+    /// hook; every call still reaches the original. A failure clears the fields so the next poll
+    /// retries.
+    /// </summary>
     private static void TryInstallEarlyBattleHandlerNativeDetour()
     {
+        var plugin = _instance;
+        if (plugin == null || plugin._earlyBattleHandlerOneRefDetour != null)
+        {
+            return;
+        }
+
+        plugin._earlyBattleHandlerOneRefHookAttempts++;
+        var earlyKeys = new[] { "battle_handler_on_enter_battle", "battle_handler_s2c_on_round_start" };
+        var resolvedTargets = new List<ResolvedRuntimeMethod>();
+        lock (Sync)
+        {
+            foreach (var key in earlyKeys)
+            {
+                if (plugin._resolvedRuntimeMethods.TryGetValue(key, out var entry) && entry != null && entry.MethodPointer != IntPtr.Zero)
+                {
+                    resolvedTargets.Add(entry);
+                }
+            }
+        }
+
+        if (resolvedTargets.Count == 0)
+        {
+            WriteJson("probe_method_entry_hook_pending", new Dictionary<string, object?>
+            {
+                ["target"] = "early_battle_handler_one_ref",
+                ["reason"] = "target_not_resolved",
+                ["attempt"] = plugin._earlyBattleHandlerOneRefHookAttempts,
+            });
+            return;
+        }
+
+        var resolved = resolvedTargets[0];
+        try
+        {
+            plugin._earlyBattleHandlerOneRefHook = EarlyBattleHandlerOneRefHook;
+            var hookPointer = Marshal.GetFunctionPointerForDelegate(plugin._earlyBattleHandlerOneRefHook);
+            var detour = new MonoMod.RuntimeDetour.NativeDetour(resolved.MethodPointer, hookPointer);
+            plugin._earlyBattleHandlerOneRefOriginal = detour.GenerateTrampoline<MethodEntryOneRefDelegate>();
+            var registered = new List<object?>();
+            // The names are registered before Apply, so the first redirected call is already
+            // recognised.
+            lock (Sync)
+            {
+                foreach (var target in resolvedTargets.Where(target => target.MethodPointer == resolved.MethodPointer))
+                {
+                    plugin._earlyBattleHandlerOneRefMethodNames[target.MethodInfo] = target.MethodName;
+                    registered.Add(target.MethodName);
+                }
+            }
+
+            detour.Apply();
+            plugin._earlyBattleHandlerOneRefDetour = detour;
+            WriteJson("probe_method_entry_hook_installed", new Dictionary<string, object?>
+            {
+                ["target"] = "early_battle_handler_one_ref",
+                ["className"] = resolved.ClassName,
+                ["methodName"] = resolved.MethodName,
+                ["methodInfo"] = PtrString(resolved.MethodInfo),
+                ["methodPointer"] = PtrString(resolved.MethodPointer),
+                ["registeredMethods"] = registered,
+                ["attempt"] = plugin._earlyBattleHandlerOneRefHookAttempts,
+                ["hookMode"] = "early_battle_handler_native_filtered_detour",
+            });
+        }
+        catch (Exception ex)
+        {
+            plugin._earlyBattleHandlerOneRefDetour = null;
+            plugin._earlyBattleHandlerOneRefOriginal = null;
+            plugin._earlyBattleHandlerOneRefHook = null;
+            lock (Sync)
+            {
+                plugin._earlyBattleHandlerOneRefMethodNames.Clear();
+            }
+
+            WriteJson("probe_error", new Dictionary<string, object?>
+            {
+                ["code"] = "method_entry_hook_install_failed",
+                ["target"] = "early_battle_handler_one_ref",
+                ["message"] = $"{ex.GetType().Name}: {ex.Message}",
+            });
+        }
     }
 
     private static void TryPatchByName(Plugin plugin, string typeName, string methodName, string key, ref int installed, List<string> errors)
