@@ -142,6 +142,30 @@ namespace BidKingVisibleProbe
         }
 
         /// <summary>
+        /// Harmony prefix that TryPatchByName installs. It logs each call with the described
+        /// instance and arguments and lets the original run.
+        /// </summary>
+        private static bool HarmonyTargetHitPrefix(object __instance, MethodBase __originalMethod, object?[] __args)
+        {
+            try {
+                WriteJson("probe_target_hit", new Dictionary<string, object?> {
+                    ["target"] = __originalMethod?.DeclaringType?.Name + "." + __originalMethod?.Name,
+                    ["methodName"] = __originalMethod?.Name ?? "",
+                    ["hookMode"] = "harmony_prefix",
+                    ["instance"] = DescribeObject(__instance, 2),
+                    ["args"] = (__args ?? Array.Empty<object?>()).Select(arg => DescribeObject(arg, 2)).ToList(),
+                    ["argCount"] = __args?.Length ?? 0,
+                });
+            } catch (Exception exc) {
+                WriteJson("probe_error", new Dictionary<string, object?> {
+                    ["code"] = "harmony_prefix_error",
+                    ["message"] = exc.GetType().Name + ": " + exc.Message,
+                });
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Generic Harmony prefix for battle-handler methods. It always logs a hit. It also adds
         /// handler context when the managed instance resolves to a native object whose class name
         /// contains "Battle_Handler".

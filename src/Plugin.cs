@@ -1080,15 +1080,140 @@ public sealed partial class Plugin : BasePlugin
         }
     }
 
+    /// <summary>
+    /// Patches one game method, found by its type's simple name among the loaded assemblies, with
+    /// HarmonyTargetHitPrefix. Each failure adds "key:reason" to errors.
+    /// </summary>
     private static void TryPatchByName(Plugin plugin, string typeName, string methodName, string key, ref int installed, List<string> errors)
     {
+        var method = FindLoadedType(typeName)?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
+            .FirstOrDefault(candidate => candidate.Name == methodName);
+        if (method == null)
+        {
+            errors.Add(key + (FindLoadedType(typeName) == null ? ":type_not_found" : ":method_not_found"));
+            return;
+        }
+
+        try
+        {
+            plugin._harmony!.Patch(method, prefix: new HarmonyMethod(typeof(Plugin).GetMethod(nameof(HarmonyTargetHitPrefix), BindingFlags.NonPublic | BindingFlags.Static)));
+            installed++;
+        }
+        catch (Exception ex)
+        {
+            errors.Add($"{key}:{ex.GetType().Name}: {ex.Message}");
+        }
     }
 
+    /// <summary>
+    /// Patches DealSkillData and DealSkillDataAsync once. Absent methods are retried on the next
+    /// poll; a Patch that throws rules the path out for the session.
+    /// </summary>
     private static void TryInstallDealSkillDataHarmonyPatches()
     {
+        var plugin = _instance;
+        if (plugin == null || plugin._dealSkillDataHarmonyPatched || plugin._dealSkillDataHarmonyUnsupported)
+        {
+            return;
+        }
+
+        plugin._dealSkillDataHarmonyPatchAttempts++;
+        plugin._dealSkillDataHarmonyPatched = TryPatchHarmonyPrefixes(
+            plugin,
+            "deal_skill_data_harmony",
+            new[] { "DealSkillData", "DealSkillDataAsync" },
+            nameof(DealSkillDataHarmonyPrefix),
+            plugin._dealSkillDataHarmonyPatchAttempts,
+            out var failed);
+        if (failed)
+        {
+            plugin._dealSkillDataHarmonyUnsupported = true;
+        }
     }
 
+    /// <summary>
+    /// The same shape for OnEnterBattle and S2C_OnRoundStart. The worker checks only Patched, so
+    /// Unsupported is checked here.
+    /// </summary>
     private static void TryInstallEarlyBattleHandlerHarmonyPatches()
     {
+        var plugin = _instance;
+        if (plugin == null || plugin._earlyBattleHandlerHarmonyPatched || plugin._earlyBattleHandlerHarmonyUnsupported)
+        {
+            return;
+        }
+
+        plugin._earlyBattleHandlerHarmonyPatchAttempts++;
+        plugin._earlyBattleHandlerHarmonyPatched = TryPatchHarmonyPrefixes(
+            plugin,
+            "early_battle_handler_harmony",
+            new[] { "OnEnterBattle", "S2C_OnRoundStart" },
+            nameof(EarlyBattleHandlerContextPrefix),
+            plugin._earlyBattleHandlerHarmonyPatchAttempts,
+            out var failed);
+        if (failed)
+        {
+            plugin._earlyBattleHandlerHarmonyUnsupported = true;
+        }
+    }
+
+    /// <summary>
+    /// Patches the named Battle_Handler methods with one of Plugin's prefixes and writes the
+    /// attempt record. Returns true when at least one method is patched; failed is set when a
+    /// Patch call threw.
+    /// </summary>
+    private static bool TryPatchHarmonyPrefixes(Plugin plugin, string target, string[] methodNames, string prefixName, int attempt, out bool failed)
+    {
+        failed = false;
+        var type = FindLoadedType("Battle_Handler");
+        var prefix = new HarmonyMethod(typeof(Plugin).GetMethod(prefixName, BindingFlags.NonPublic | BindingFlags.Static));
+        var patched = new List<string>();
+        var missing = new List<string>();
+        foreach (var methodName in methodNames)
+        {
+            var method = type?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(candidate => candidate.Name == methodName);
+            if (method == null)
+            {
+                missing.Add(type == null ? "Battle_Handler" : methodName);
+                continue;
+            }
+
+            try
+            {
+                plugin._harmony!.Patch(method, prefix: prefix);
+                patched.Add(methodName);
+            }
+            catch (Exception ex)
+            {
+                failed = true;
+                WriteJson("probe_error", new Dictionary<string, object?>
+                {
+                    ["code"] = target + "_patch_failed",
+                    ["method"] = methodName,
+                    ["message"] = $"{ex.GetType().Name}: {ex.Message}",
+                });
+            }
+        }
+
+        WriteJson("probe_patch_attempt", new Dictionary<string, object?>
+        {
+            ["target"] = target,
+            ["attempt"] = attempt,
+            ["installed"] = patched.Count,
+            ["patched"] = patched,
+            ["missing"] = missing,
+        });
+        return patched.Count > 0;
+    }
+
+    /// <summary>
+    /// The first loaded type with this simple name, or null.
+    /// </summary>
+    private static Type? FindLoadedType(string typeName)
+    {
+        return AppDomain.CurrentDomain.GetAssemblies()
+            .SelectMany(GetTypesSafe)
+            .FirstOrDefault(type => type != null && type.Name == typeName);
     }
 }

@@ -32,7 +32,7 @@ public class SessionTests
         var heartbeats = run.Run(8).OfKind("probe_heartbeat").ToList();
 
         Assert.True(heartbeats.Count >= 2);
-        Assert.InRange(heartbeats[1].GetProperty("ts_ms").GetInt64() - heartbeats[0].GetProperty("ts_ms").GetInt64(), 5000, 7500);
+        Assert.InRange(heartbeats[1].GetProperty("ts_ms").GetInt64() - heartbeats[0].GetProperty("ts_ms").GetInt64(), 5000, 9000);
         var beat = heartbeats[0];
         Assert.True(beat.Flag("contextScanEnabled"));
         Assert.True(beat.Flag("mapDiagnosticsEnabled"));

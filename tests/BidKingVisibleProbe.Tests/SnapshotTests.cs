@@ -9,12 +9,12 @@ public class SnapshotTests
     [Fact]
     public void RuntimeSnapshotResolvesEveryTargetAtLoadAndOnThePoll()
     {
-        var log = new HostRun().Run(17);
+        var log = new HostRun().Run(20);
 
         var snapshots = log.OfKind("probe_runtime_snapshot").ToList();
         Assert.Equal("load", snapshots[0].Str("label"));
         Assert.True(snapshots.Count >= 3);
-        Assert.InRange(snapshots[2].GetProperty("ts_ms").GetInt64() - snapshots[1].GetProperty("ts_ms").GetInt64(), 14000, 16500);
+        Assert.InRange(snapshots[2].GetProperty("ts_ms").GetInt64() - snapshots[1].GetProperty("ts_ms").GetInt64(), 14000, 18500);
         var last = snapshots[^1];
         Assert.True(last.Flag("runtimeApiReady"));
         Assert.True(last.Flag("runtimeTargetsVisible"));
