@@ -1015,15 +1015,221 @@ public sealed partial class Plugin : BasePlugin
         return heroCid is >= 1 and <= 10_000;
     }
 
+    /// <summary>
+    /// Writes the static context snapshot when its signature changed, or when the replay interval
+    /// has passed since the last one written.
+    /// </summary>
     private static void WriteStaticRuntimeContextSnapshot(string reason)
     {
+        var plugin = _instance;
+        if (plugin is null)
+        {
+            return;
+        }
+
+        try
+        {
+            var snapshot = BuildStaticRuntimeContextSnapshot(reason);
+            if (snapshot is null)
+            {
+                return;
+            }
+
+            var signature = Convert.ToString(snapshot["signature"]) ?? "";
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            lock (Sync)
+            {
+                if (string.Equals(plugin._lastStaticRuntimeContextSignature, signature, StringComparison.Ordinal)
+                    && now - plugin._lastStaticRuntimeContextEmitMs < StaticRuntimeContextReplayIntervalMs)
+                {
+                    return;
+                }
+
+                plugin._lastStaticRuntimeContextSignature = signature;
+                plugin._lastStaticRuntimeContextEmitMs = now;
+            }
+
+            WriteJson("probe_runtime_context", snapshot);
+        }
+        catch (Exception ex)
+        {
+            WriteJson("probe_error", new Dictionary<string, object?>
+            {
+                ["code"] = "static_runtime_context_failed",
+                ["message"] = ex.GetType().Name + ": " + ex.Message,
+            });
+        }
     }
 
     private static void WriteMapCandidateTimelineSnapshot(string label)
     {
+        if (WriteCandidateTimelineSnapshot(label, "map", "probe_map_candidate_timeline") && _instance is { } plugin)
+        {
+            plugin._lastMapCandidateTimelineEmitMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        }
     }
 
     private static void WriteHeroCandidateTimelineSnapshot(string label)
     {
+        if (WriteCandidateTimelineSnapshot(label, "hero", "probe_hero_candidate_timeline") && _instance is { } plugin)
+        {
+            plugin._lastHeroCandidateTimelineEmitMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        }
+    }
+
+    /// <summary>
+    /// Writes the static-field candidates that hold the role, when there are any, and returns
+    /// whether it wrote.
+    /// </summary>
+    private static bool WriteCandidateTimelineSnapshot(string label, string role, string kind)
+    {
+        try
+        {
+            var candidates = CollectStaticRuntimeContextFieldCandidates()
+                .Where(candidate => candidate.TryGetValue("nativeContextRoles", out var roles) && roles is List<string> list && list.Contains(role))
+                .ToList();
+            if (candidates.Count == 0)
+            {
+                return false;
+            }
+
+            WriteJson(kind, new Dictionary<string, object?>
+            {
+                ["label"] = label,
+                ["role"] = role,
+                ["candidateCount"] = candidates.Count,
+                ["candidates"] = candidates,
+            });
+            return true;
+        }
+        catch (Exception ex)
+        {
+            WriteJson("probe_error", new Dictionary<string, object?>
+            {
+                ["code"] = role + "_candidate_timeline_failed",
+                ["message"] = ex.GetType().Name + ": " + ex.Message,
+            });
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Looks for the battle handler from static roots while none is cached: breadth first over
+    /// plausible pointer fields, within the SafeBattleHandlerGraphMax* bounds. The first accepted
+    /// Battle_Handler found is remembered and its context written with the discovery path.
+    /// </summary>
+    private static void WriteSafeBattleHandlerGraphScan(string label)
+    {
+        if (!IsSafeObjectGraphScanEnabled() || HasCachedBattleHandler())
+        {
+            return;
+        }
+
+        try
+        {
+            var roots = new List<(string Type, string Field, IntPtr Address)>();
+            foreach (var image in TryCollectRuntimeImages().Where(IsCandidateImage))
+            {
+                var classCount = Math.Min(image.ClassCount, 24_000);
+                for (var index = 0; index < classCount && roots.Count < SafeBattleHandlerGraphMaxRoots; index++)
+                {
+                    var klass = Il2CppNative.ImageGetClass(image.Image, (UIntPtr)index);
+                    var typeName = TryReadClassQualifiedNameFromClassPointer(klass) ?? "";
+                    var iter = IntPtr.Zero;
+                    for (var guard = 0; guard < 512 && roots.Count < SafeBattleHandlerGraphMaxRoots; guard++)
+                    {
+                        var @field = Il2CppNative.ClassGetFields(klass, ref iter);
+                        if (@field == IntPtr.Zero)
+                        {
+                            break;
+                        }
+
+                        var value = IsStaticField(@field) ? ReadStaticFieldRawValue(@field).Pointer : IntPtr.Zero;
+                        if (IsPlausiblePointer(value) && IsReadablePointer(value, IntPtr.Size))
+                        {
+                            roots.Add((typeName, ReadAnsi(Il2CppNative.FieldGetName(@field)) ?? "", value));
+                        }
+                    }
+                }
+            }
+
+            var candidates = new List<Dictionary<string, object?>>();
+            var visited = new HashSet<IntPtr>();
+            var nodes = 0;
+            foreach (var root in roots)
+            {
+                var queue = new Queue<(IntPtr Address, int Depth, string Path, string OwnerClass, int Offset)>();
+                queue.Enqueue((root.Address, 0, root.Type + "." + root.Field, "", -1));
+                while (queue.Count > 0 && nodes < SafeBattleHandlerGraphMaxNodes && candidates.Count < SafeBattleHandlerGraphMaxCandidates)
+                {
+                    var node = queue.Dequeue();
+                    if (!visited.Add(node.Address))
+                    {
+                        continue;
+                    }
+
+                    nodes++;
+                    var className = TryReadObjectClassName(node.Address) ?? "";
+                    if (className.IndexOf("Battle_Handler", StringComparison.OrdinalIgnoreCase) >= 0
+                        && TryReadBattleHandlerContextProbe(node.Address) is { } context
+                        && context.TryGetValue("accepted", out var accepted) && accepted is true)
+                    {
+                        candidates.Add(new Dictionary<string, object?>
+                        {
+                            ["handlerAddress"] = PtrString(node.Address),
+                            ["handlerDiscoveryPath"] = node.Path,
+                            ["handlerRootType"] = root.Type,
+                            ["handlerRootField"] = root.Field,
+                            ["handlerRootAddress"] = PtrString(root.Address),
+                            ["handlerObjectOffset"] = node.Offset,
+                            ["handlerOwnerObjectClass"] = node.OwnerClass,
+                            ["handlerDiscoverySource"] = "safe_object_graph_scan",
+                        });
+                    }
+
+                    if (node.Depth >= SafeBattleHandlerGraphMaxDepth || string.IsNullOrEmpty(className))
+                    {
+                        continue;
+                    }
+
+                    for (var offset = 0x10; offset + IntPtr.Size <= SafeBattleHandlerGraphMaxFieldOffset; offset += IntPtr.Size)
+                    {
+                        if (!IsReadablePointer(node.Address, offset + IntPtr.Size))
+                        {
+                            break;
+                        }
+
+                        var child = ReadIntPtrAt(node.Address, offset);
+                        if (IsPlausiblePointer(child) && !visited.Contains(child))
+                        {
+                            queue.Enqueue((child, node.Depth + 1, $"{node.Path}->{className}+0x{offset:x}", className, offset));
+                        }
+                    }
+                }
+            }
+
+            WriteJson("probe_battle_handler_graph_scan", new Dictionary<string, object?>
+            {
+                ["label"] = label,
+                ["roots"] = roots.Count,
+                ["nodes"] = nodes,
+                ["candidates"] = candidates.Count,
+                ["candidateList"] = candidates,
+            });
+            if (candidates.Count > 0)
+            {
+                var first = candidates[0];
+                RememberBattleHandlerThis(ParsePtrString(Convert.ToString(first["handlerAddress"])), "safe_object_graph_scan");
+                WriteCachedBattleHandlerContextSnapshot("safe_object_graph_scan", first);
+            }
+        }
+        catch (Exception ex)
+        {
+            WriteJson("probe_error", new Dictionary<string, object?>
+            {
+                ["code"] = "safe_object_graph_scan_failed",
+                ["message"] = ex.GetType().Name + ": " + ex.Message,
+            });
+        }
     }
 }

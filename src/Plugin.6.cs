@@ -1275,7 +1275,58 @@ public sealed partial class Plugin : BasePlugin
         return builder.ToString();
     }
 
+    /// <summary>
+    /// Runs both candidate paths, native classes and the managed types of the context-scan
+    /// assemblies, and writes one record with the best 420 by score, then type.
+    /// </summary>
     private static void WriteContextCandidateScan(string label)
     {
+        try
+        {
+            var candidates = new List<Dictionary<string, object?>>();
+            CollectRuntimeContextCandidates(candidates, out var scannedTypeCount, out var matchedTypeCount, out var message);
+            var managedMatchedTypeCount = 0;
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                var assemblyName = assembly.GetName().Name ?? "";
+                if (!IsContextScanAssembly(assemblyName))
+                {
+                    continue;
+                }
+
+                foreach (var type in GetTypesSafe(assembly))
+                {
+                    var item = type == null ? null : DescribeContextCandidateType(assemblyName, type);
+                    if (item != null)
+                    {
+                        managedMatchedTypeCount += 1;
+                        candidates.Add(item);
+                    }
+                }
+            }
+
+            WriteJson("probe_context_scan", new Dictionary<string, object?>
+            {
+                ["label"] = label,
+                ["runtimeScannedTypeCount"] = scannedTypeCount,
+                ["runtimeMatchedTypeCount"] = matchedTypeCount,
+                ["runtimeMessage"] = message,
+                ["managedMatchedTypeCount"] = managedMatchedTypeCount,
+                ["candidateCount"] = candidates.Count,
+                ["candidates"] = candidates
+                    .OrderByDescending(NativeContextCandidateScore)
+                    .ThenBy(candidate => Convert.ToString(candidate.TryGetValue("type", out var value) ? value : ""), StringComparer.Ordinal)
+                    .Take(420)
+                    .ToList(),
+            });
+        }
+        catch (Exception ex)
+        {
+            WriteJson("probe_error", new Dictionary<string, object?>
+            {
+                ["code"] = "context_candidate_scan_failed",
+                ["message"] = ex.GetType().Name + ": " + ex.Message,
+            });
+        }
     }
 }

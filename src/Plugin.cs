@@ -163,6 +163,7 @@ public sealed partial class Plugin : BasePlugin
     private long _lastNativeMapFirstSeenAtMs;
     private long _lastNativeMapFirstSeenLatencyMs;
     private string? _probeSessionId;
+    private string _lastStaticRuntimeContextSignature = "";
     /// <summary>
     /// The cached battle handler and what the last context snapshot made of it; read and written
     /// under Sync.
@@ -401,6 +402,7 @@ public sealed partial class Plugin : BasePlugin
                             handlerStatus == "active" ? 90 : (poll30sDiscoveryBurst ? 2 : 12));
                         WriteStaticRuntimeContextSnapshot($"context_heartbeat_{_runtimeSnapshotCount}");
                         WriteCachedBattleHandlerContextSnapshot($"context_heartbeat_{_runtimeSnapshotCount}");
+                        WriteSafeBattleHandlerGraphScan($"context_heartbeat_{_runtimeSnapshotCount}");
                         // Broad diagnostics need a confirmation phrase. Timeline snapshots run on
                         // every context scan, but the full candidate scan runs only while the
                         // handler is not "active".
