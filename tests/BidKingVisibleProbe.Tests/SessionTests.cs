@@ -29,7 +29,8 @@ public class SessionTests
         run.Environment["BIDKING_BEPINEX_DISABLE_DEAL_SKILL_DATA_HARMONY"] = "1";
         run.Environment["BIDKING_BEPINEX_ENABLE_BROAD_CONTEXT_DIAGNOSTICS"] = "1";
         run.Environment["BIDKING_BEPINEX_ENABLE_METHOD_ENTRY_HOOK"] = "true";
-        var heartbeats = run.Run(8).OfKind("probe_heartbeat").ToList();
+        run.Environment["BIDKING_BEPINEX_ENABLE_UNSAFE_EARLY_BATTLE_HANDLER_NATIVE"] = "I_UNDERSTAND_GAME_EXIT_RISK";
+        var heartbeats = run.Run(9).OfKind("probe_heartbeat").ToList();
 
         Assert.True(heartbeats.Count >= 2);
         Assert.InRange(heartbeats[1].GetProperty("ts_ms").GetInt64() - heartbeats[0].GetProperty("ts_ms").GetInt64(), 5000, 9000);
@@ -38,6 +39,7 @@ public class SessionTests
         Assert.True(beat.Flag("mapDiagnosticsEnabled"));
         Assert.False(beat.Flag("dealSkillDataHarmonyEnabled"));
         Assert.False(beat.Flag("broadContextDiagnosticsEnabled"));
+        Assert.True(beat.Flag("earlyBattleHandlerNativeEnabled"));
         Assert.False(beat.Flag("methodEntryHookEnabled"));
         Assert.False(beat.Flag("harmonyPatchEnabled"));
     }
