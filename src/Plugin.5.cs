@@ -999,7 +999,7 @@ public sealed partial class Plugin : BasePlugin
                 var klass = Il2CppNative.ImageGetClass(image.Image, (UIntPtr)index);
                 if (klass != IntPtr.Zero && string.Equals(TryReadClassQualifiedNameFromClassPointer(klass), wanted, StringComparison.Ordinal))
                 {
-                    return new RuntimeClassMatch { Image = image, Class = klass };
+                    return new RuntimeClassMatch { Class = klass };
                 }
             }
         }

@@ -102,7 +102,6 @@ public sealed partial class Plugin : BasePlugin
 
     private sealed class RuntimeClassMatch
     {
-        public RuntimeImageInfo? Image;
         public IntPtr Class;
     }
 

@@ -66,9 +66,11 @@ public sealed partial class Plugin : BasePlugin
                         continue;
                     }
 
+                    // Read at most once per class, and only for a payload class or a target's class.
+                    Dictionary<string, int>? offsets = null;
                     if (PayloadClassNames.Contains(className))
                     {
-                        payloadOffsets[className] = ReadInstanceFieldOffsets(klass);
+                        payloadOffsets[className] = offsets = ReadInstanceFieldOffsets(klass);
                     }
 
                     foreach (var target in RuntimeTargets)
@@ -87,7 +89,7 @@ public sealed partial class Plugin : BasePlugin
                             continue;
                         }
 
-                        var offsets = ReadInstanceFieldOffsets(klass);
+                        offsets ??= ReadInstanceFieldOffsets(klass);
                         resolved[target.Key] = new ResolvedRuntimeMethod
                         {
                             Key = target.Key,

@@ -1088,11 +1088,11 @@ public sealed partial class Plugin : BasePlugin
     /// </summary>
     private static void TryPatchByName(Plugin plugin, string typeName, string methodName, string key, ref int installed, List<string> errors)
     {
-        var method = FindLoadedType(typeName)?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
-            .FirstOrDefault(candidate => candidate.Name == methodName);
+        var type = FindLoadedType(typeName);
+        var method = FindDeclaredMethod(type, methodName);
         if (method == null)
         {
-            errors.Add(key + (FindLoadedType(typeName) == null ? ":type_not_found" : ":method_not_found"));
+            errors.Add(key + (type == null ? ":type_not_found" : ":method_not_found"));
             return;
         }
 
@@ -1173,8 +1173,7 @@ public sealed partial class Plugin : BasePlugin
         var missing = new List<string>();
         foreach (var methodName in methodNames)
         {
-            var method = type?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-                .FirstOrDefault(candidate => candidate.Name == methodName);
+            var method = FindDeclaredMethod(type, methodName);
             if (method == null)
             {
                 missing.Add(type == null ? "Battle_Handler" : methodName);
@@ -1217,5 +1216,14 @@ public sealed partial class Plugin : BasePlugin
         return AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(GetTypesSafe)
             .FirstOrDefault(type => type != null && type.Name == typeName);
+    }
+
+    /// <summary>
+    /// The first method with this name that the type itself declares, or null.
+    /// </summary>
+    private static MethodInfo? FindDeclaredMethod(Type? type, string methodName)
+    {
+        return type?.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
+            .FirstOrDefault(candidate => candidate.Name == methodName);
     }
 }
