@@ -698,7 +698,7 @@ namespace BidKingVisibleProbe
         /// <summary>
         /// Turns a top-left cell index and a width/height pair into the cell indices of a row-major
         /// grid that is WarehouseWidth cells wide. The result is all or nothing: if any cell falls
-        /// outside the grid, an empty list is returned.
+        /// outside the grid or past the end of the top-left cell's row, an empty list is returned.
         /// </summary>
         private static List<int> BuildCells(int pos, List<int> size, bool rotate)
         {
@@ -722,7 +722,7 @@ namespace BidKingVisibleProbe
                     // wide and 2 high, giving cells 5, 6, 7 and then 5+W, 6+W, 7+W, where W is
                     // WarehouseWidth.
                     int bid = pos + dy * WarehouseWidth + dx;
-                    if (bid < 0 || bid >= WarehouseMaxCells)
+                    if (bid < 0 || bid >= WarehouseMaxCells || pos % WarehouseWidth + dx >= WarehouseWidth)
                     {
                         return new List<int>();
                     }

@@ -1003,13 +1003,14 @@ public sealed partial class Plugin : BasePlugin
     /// <summary>
     /// Walks from the type up through each base type. DeclaredOnly makes every level return only
     /// its own fields, so private fields of base classes are included and no field appears twice.
+    /// Static fields are listed too; callers that want instance fields alone skip them.
     /// </summary>
     private static IEnumerable<FieldInfo> GetAllFields(Type type)
     {
         for (var current = type; current != null; current = current.BaseType!)
         {
             foreach (var field in current.GetFields(
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
+                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static |
                 BindingFlags.DeclaredOnly))
             {
                 yield return field;
