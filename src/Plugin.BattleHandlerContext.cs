@@ -178,7 +178,7 @@ public sealed partial class Plugin : BasePlugin
                 plugin._battleHandlerDiscoveryBurstStartedMs = now;
             }
 
-            return now - plugin._battleHandlerDiscoveryBurstStartedMs <= 45_000;
+            return now - plugin._battleHandlerDiscoveryBurstStartedMs <= BattleHandlerBurstScanWindowMs;
         }
     }
 
@@ -253,7 +253,7 @@ public sealed partial class Plugin : BasePlugin
         // times are 0 the age is 0, so the result can never be stale.
         var referenceAge = activeAtMs > 0 ? activeAtMs : rememberedAtMs;
         var handlerAgeMs = referenceAge > 0 ? now - referenceAge : 0;
-        if (battleFlag == false && string.IsNullOrEmpty(roomUid) && string.IsNullOrEmpty(curGameUid) && handlerAgeMs >= 45_000)
+        if (battleFlag == false && string.IsNullOrEmpty(roomUid) && string.IsNullOrEmpty(curGameUid) && handlerAgeMs >= BattleHandlerInactiveStaleMs)
         {
             return "stale";
         }
