@@ -809,8 +809,7 @@ public sealed partial class Plugin : BasePlugin
 
     /// <summary>
     /// Runs a diagnostic scan only when it is enabled, otherwise returns an empty list. It walks
-    /// candidate images, up to 24000 classes each and up to AggregateBattleToolOwnerScanBytes
-    /// fields per class. Static fields whose names give context roles are scored, and the value
+    /// candidate images, up to 24000 classes each and up to 512 fields per class. Static fields whose names give context roles are scored, and the value
     /// bonus is added to each score. Results are sorted by candidate score, with ties broken by
     /// type then field name for a stable order, and the top 420 are kept.
     /// </summary>
@@ -861,7 +860,7 @@ public sealed partial class Plugin : BasePlugin
                 // iter is the runtime's field cursor: zero starts the walk, and a zero field
                 // result marks its end.
                 var iter = IntPtr.Zero;
-                for (var fieldIndex = 0; fieldIndex < AggregateBattleToolOwnerScanBytes; fieldIndex++)
+                for (var fieldIndex = 0; fieldIndex < 512; fieldIndex++)
                 {
                     IntPtr @field;
                     try

@@ -69,9 +69,9 @@ public sealed partial class Plugin : BasePlugin
             return output;
         }
 
-        // The number of assemblies read is capped by AggregateBattleToolOwnerScanBytes, so a
-        // corrupt or huge count cannot walk past a bounded number of slots.
-        var length = Math.Min(count, AggregateBattleToolOwnerScanBytes);
+        // The number of assemblies read is capped at 512, so a corrupt or huge count cannot walk
+        // past a bounded number of slots.
+        var length = Math.Min(count, 512);
         for (var i = 0; i < length; i += 1)
         {
             // The assemblies value is a native array of pointers, so slot i sits at byte offset i
@@ -200,7 +200,7 @@ public sealed partial class Plugin : BasePlugin
                 return;
             }
 
-            var length = Math.Min(count, AggregateBattleToolOwnerScanBytes);
+            var length = Math.Min(count, 512);
             for (var i = 0; i < length; i += 1)
             {
                 var assembly = Marshal.ReadIntPtr(assemblies, i * IntPtr.Size);
@@ -316,8 +316,8 @@ public sealed partial class Plugin : BasePlugin
             ["nativeContextScore"] = score,
             ["nativeContextRoles"] = roles,
             ["matchedTerms"] = matchedTerms,
-            ["fields"] = TrimStringList(fields, SafeBattleHandlerGraphMaxCandidates),
-            ["methods"] = TrimStringList(methods, SafeBattleHandlerGraphMaxCandidates),
+            ["fields"] = TrimStringList(fields, 32),
+            ["methods"] = TrimStringList(methods, 32),
         };
     }
 

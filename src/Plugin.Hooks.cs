@@ -868,7 +868,7 @@ namespace BidKingVisibleProbe
 
         /// <summary>
         /// Pulls decimal numbers out of managed string fields found in the block. The number of
-        /// samples is capped by SafeBattleHandlerGraphMaxCandidates.
+        /// samples is capped at 32.
         /// </summary>
         private static void AddAggregateAverageStringCandidates(
             List<Dictionary<string, object>> candidates,
@@ -878,7 +878,7 @@ namespace BidKingVisibleProbe
             int integerAnchor,
             bool selectable)
         {
-            foreach (Dictionary<string, object> sample in ReadManagedStringFieldSamples(pointer, bytes, SafeBattleHandlerGraphMaxCandidates)) {
+            foreach (Dictionary<string, object> sample in ReadManagedStringFieldSamples(pointer, bytes, 32)) {
                 string text = Convert.ToString(sample.TryGetValue("value", out object? value) ? value : "");
                 if (string.IsNullOrEmpty(text)) {
                     continue;

@@ -859,12 +859,12 @@ public sealed partial class Plugin : BasePlugin
             int gameMatchMapIdOffset = GetPayloadOffset("Battle_Handler", "gameMatchMapId", 0x30);
             int gameMapIdOffset = GetPayloadOffset("Battle_Handler", "gameMapId", 0x34);
             int isInBattleOffset = GetPayloadOffset("Battle_Handler", "isInBattle", 0x54);
-            int roomUidOffset = GetPayloadOffset("Battle_Handler", "roomUid", AggregateBattleToolValueOffset);
+            int roomUidOffset = GetPayloadOffset("Battle_Handler", "roomUid", 0x58);
             int sendAuctionNameOffset = GetPayloadOffset("Battle_Handler", "SendAuctionName", 0x68);
             int roundNumOffset = GetPayloadOffset("Battle_Handler", "roundNum", 0x7C);
             int beforeRoundNumOffset = GetPayloadOffset("Battle_Handler", "before_roundNum", 0x80);
             int curGameUidOffset = GetPayloadOffset("Battle_Handler", "CurGameUid", 0x90);
-            int curRoundOffset = GetPayloadOffset("Battle_Handler", "curRound", AggregateBattleToolAverageValueOffset);
+            int curRoundOffset = GetPayloadOffset("Battle_Handler", "curRound", 0xC8);
             int prevAuctionOffset = GetPayloadOffset("Battle_Handler", "prevAuction", 0xCC);
             int battleGridItemDatasOffset = GetPayloadOffset("Battle_Handler", "battleGridItemDatas", 0xE0);
 

@@ -244,11 +244,11 @@ namespace BidKingVisibleProbe
                     { "skillData", PtrString(skillData) },
                     { "skillDataObject", TryReadObjectProbe(skillData) },
                     { "skillDataSmallInt32Fields", ReadSmallInt32FieldSamples(skillData, 0xE0).Cast<object>().ToList() },
-                    { "ownerSmallInt32Fields", ReadSmallInt32FieldSamples(owner, 512).Cast<object>().ToList() },
+                    { "ownerSmallInt32Fields", ReadSmallInt32FieldSamples(owner, AggregateBattleToolOwnerScanBytes).Cast<object>().ToList() },
                     { "skillDataPointerFields", ReadPointerFieldSamples(skillData, 0xE0, 48).Cast<object>().ToList() },
-                    { "ownerPointerFields", ReadPointerFieldSamples(owner, 512, 80).Cast<object>().ToList() },
+                    { "ownerPointerFields", ReadPointerFieldSamples(owner, AggregateBattleToolOwnerScanBytes, 80).Cast<object>().ToList() },
                     { "skillDataStringFields", ReadManagedStringFieldSamples(skillData, 0xE0, 24).Cast<object>().ToList() },
-                    { "ownerStringFields", ReadManagedStringFieldSamples(owner, 512, 32).Cast<object>().ToList() },
+                    { "ownerStringFields", ReadManagedStringFieldSamples(owner, AggregateBattleToolOwnerScanBytes, 32).Cast<object>().ToList() },
                     { "lists", new Dictionary<string, object>
                         {
                             { "hitBoxList", ReadListHeaderDiagnostics(ProbePointer(skillProbe, "hitBoxList"), "object", 24) },

@@ -29,9 +29,9 @@ public sealed partial class Plugin : BasePlugin
 {
     private const int WarehouseWidth = 10;
     /// <summary>
-    /// 10 * 30 = 300 cells, which is 30 rows at WarehouseWidth columns.
+    /// 300 cells: 30 rows of WarehouseWidth columns.
     /// </summary>
-    private const int WarehouseMaxCells = 10 * 30;
+    private const int WarehouseMaxCells = WarehouseWidth * 30;
     /// <summary>
     /// Durations in milliseconds (8 s, 45 s and 45 s), the same unit as the Unix-millisecond
     /// timestamps such as _probeSessionStartedAtMs.
