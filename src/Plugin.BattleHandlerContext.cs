@@ -238,11 +238,11 @@ public sealed partial class Plugin : BasePlugin
         // same.
         var roomUid = Convert.ToString(context.TryGetValue("roomUid", out var roomUidValue) ? roomUidValue : "") ?? "";
         var curGameUid = Convert.ToString(context.TryGetValue("curGameUid", out var curGameUidValue) ? curGameUidValue : "") ?? "";
-        var battleFlag = context.TryGetValue("isInBattle", out var isInBattleValue) && isInBattleValue is bool value
+        var isInBattle = context.TryGetValue("isInBattle", out var isInBattleValue) && isInBattleValue is bool value
             ? value
             : (bool?)null;
 
-        if (battleFlag == true && (gameMapId > 0 || mapId > 0))
+        if (isInBattle == true && (gameMapId > 0 || mapId > 0))
         {
             return "active";
         }
@@ -251,9 +251,9 @@ public sealed partial class Plugin : BasePlugin
         // was never active. Example: remembered at 10000 and now 60000 gives 50000, which can be
         // stale; if it was active at 30000 the age is 30000 and the result is "inactive". If both
         // times are 0 the age is 0, so the result can never be stale.
-        var referenceAge = activeAtMs > 0 ? activeAtMs : rememberedAtMs;
-        var handlerAgeMs = referenceAge > 0 ? now - referenceAge : 0;
-        if (battleFlag == false && string.IsNullOrEmpty(roomUid) && string.IsNullOrEmpty(curGameUid) && handlerAgeMs >= BattleHandlerInactiveStaleMs)
+        var referenceAtMs = activeAtMs > 0 ? activeAtMs : rememberedAtMs;
+        var handlerAgeMs = referenceAtMs > 0 ? now - referenceAtMs : 0;
+        if (isInBattle == false && string.IsNullOrEmpty(roomUid) && string.IsNullOrEmpty(curGameUid) && handlerAgeMs >= BattleHandlerInactiveStaleMs)
         {
             return "stale";
         }
@@ -776,13 +776,13 @@ public sealed partial class Plugin : BasePlugin
         {
             try
             {
-                var @field = Il2CppNative.ClassGetFieldFromName(match.Class, fieldName);
-                if (@field == IntPtr.Zero || !IsStaticField(@field))
+                var field = Il2CppNative.ClassGetFieldFromName(match.Class, fieldName);
+                if (field == IntPtr.Zero || !IsStaticField(field))
                 {
                     continue;
                 }
 
-                var value = ReadStaticInt32(@field);
+                var value = ReadStaticInt32(field);
                 fields.Add(new Dictionary<string, object?>
                 {
                     ["role"] = role,
@@ -862,10 +862,10 @@ public sealed partial class Plugin : BasePlugin
                 var iter = IntPtr.Zero;
                 for (var fieldIndex = 0; fieldIndex < 512; fieldIndex++)
                 {
-                    IntPtr @field;
+                    IntPtr field;
                     try
                     {
-                        @field = Il2CppNative.ClassGetFields(klass, ref iter);
+                        field = Il2CppNative.ClassGetFields(klass, ref iter);
                     }
                     catch
                     {
@@ -873,17 +873,17 @@ public sealed partial class Plugin : BasePlugin
                         break;
                     }
 
-                    if (@field == IntPtr.Zero)
+                    if (field == IntPtr.Zero)
                     {
                         break;
                     }
 
-                    if (!IsStaticField(@field))
+                    if (!IsStaticField(field))
                     {
                         continue;
                     }
 
-                    var fieldName = ReadAnsi(Il2CppNative.FieldGetName(@field));
+                    var fieldName = ReadAnsi(Il2CppNative.FieldGetName(field));
                     if (string.IsNullOrEmpty(fieldName))
                     {
                         continue;
@@ -895,7 +895,7 @@ public sealed partial class Plugin : BasePlugin
                         continue;
                     }
 
-                    var rawValue = ReadStaticFieldRawValue(@field);
+                    var rawValue = ReadStaticFieldRawValue(field);
                     var nativeContextScore = NativeContextScore(typeName, MatchedRuntimeContextTerms(typeName), new[] { fieldName }, Array.Empty<string>());
                     nativeContextScore += PlausibleStaticContextValueBonus(roles, rawValue);
 
@@ -930,13 +930,13 @@ public sealed partial class Plugin : BasePlugin
     /// zero, and then reads the same bytes as Int32, UInt32, Int64 and a pointer. A failed read
     /// returns all zeros. The buffer is always freed.
     /// </summary>
-    private static StaticFieldRawValue ReadStaticFieldRawValue(IntPtr @field)
+    private static StaticFieldRawValue ReadStaticFieldRawValue(IntPtr field)
     {
         var buffer = Marshal.AllocHGlobal(sizeof(long));
         try
         {
             Marshal.WriteInt64(buffer, 0);
-            Il2CppNative.FieldStaticGetValue(@field, buffer);
+            Il2CppNative.FieldStaticGetValue(field, buffer);
             return new StaticFieldRawValue(
                 Marshal.ReadInt32(buffer),
                 (uint)Marshal.ReadInt32(buffer),
@@ -1137,16 +1137,16 @@ public sealed partial class Plugin : BasePlugin
                     var iter = IntPtr.Zero;
                     for (var guard = 0; guard < 512 && roots.Count < SafeBattleHandlerGraphMaxRoots; guard++)
                     {
-                        var @field = Il2CppNative.ClassGetFields(klass, ref iter);
-                        if (@field == IntPtr.Zero)
+                        var field = Il2CppNative.ClassGetFields(klass, ref iter);
+                        if (field == IntPtr.Zero)
                         {
                             break;
                         }
 
-                        var value = IsStaticField(@field) ? ReadStaticFieldRawValue(@field).Pointer : IntPtr.Zero;
+                        var value = IsStaticField(field) ? ReadStaticFieldRawValue(field).Pointer : IntPtr.Zero;
                         if (IsPlausiblePointer(value) && IsReadablePointer(value, IntPtr.Size))
                         {
-                            roots.Add((typeName, ReadAnsi(Il2CppNative.FieldGetName(@field)) ?? "", value));
+                            roots.Add((typeName, ReadAnsi(Il2CppNative.FieldGetName(field)) ?? "", value));
                         }
                     }
                 }

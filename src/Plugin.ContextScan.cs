@@ -241,8 +241,8 @@ public sealed partial class Plugin : BasePlugin
                 var classCount = TryGetImageClassCount(image);
                 // At most 24,000 classes per image are read, which bounds the time spent on very
                 // large images.
-                var length2 = Math.Min(classCount, 24_000);
-                for (var classIndex = 0; classIndex < length2; classIndex += 1)
+                var classLimit = Math.Min(classCount, 24_000);
+                for (var classIndex = 0; classIndex < classLimit; classIndex += 1)
                 {
                     nint klass;
                     try

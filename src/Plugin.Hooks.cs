@@ -553,10 +553,10 @@ namespace BidKingVisibleProbe
 
             // Non-average items first read the fixed value offset of the skill data. The resolved
             // field comes second and is used only if that read is not a plausible count.
-            int offset88 = SafeReadInt32At(skillData, AggregateBattleToolValueOffset);
-            if (IsPlausibleAggregateCellCount(offset88)) {
+            int fixedOffsetValue = SafeReadInt32At(skillData, AggregateBattleToolValueOffset);
+            if (IsPlausibleAggregateCellCount(fixedOffsetValue)) {
                 return new AggregateBattleToolValueResult {
-                    Value = offset88,
+                    Value = fixedOffsetValue,
                     Offset = AggregateBattleToolValueOffset,
                     Source = "game_skill_data_offset_88",
                     ValueKind = "integer",

@@ -35,7 +35,7 @@ public sealed partial class Plugin : BasePlugin
         // The anchor is held in an AnchorFilterState so its instance methods can be passed
         // directly as the filter and tie-break delegates in the LINQ chain below.
         var anchorFilter = new AnchorFilterState();
-        anchorFilter.integerAnchor = integerAnchor;
+        anchorFilter.IntegerAnchor = integerAnchor;
         if (candidates == null || candidates.Count == 0)
         {
             return null;

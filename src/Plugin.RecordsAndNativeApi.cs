@@ -75,19 +75,19 @@ public sealed partial class Plugin : BasePlugin
     /// </summary>
     private sealed class AnchorFilterState
     {
-        public int integerAnchor;
+        public int IntegerAnchor;
 
         public bool IsSelectableAnchorMatch(Dictionary<string, object?> candidate)
         {
             return candidate.TryGetValue("selectable", out var selectable)
                 && selectable is bool selectableBool
                 && selectableBool
-                && AggregateAverageDecimalMatchesAnchor(DecimalCandidateValue(candidate), integerAnchor);
+                && AggregateAverageDecimalMatchesAnchor(DecimalCandidateValue(candidate), IntegerAnchor);
         }
 
         public double DistanceToAnchor(Dictionary<string, object?> candidate)
         {
-            return Math.Abs(DecimalCandidateValue(candidate) - integerAnchor);
+            return Math.Abs(DecimalCandidateValue(candidate) - IntegerAnchor);
         }
     }
 

@@ -144,7 +144,7 @@ namespace BidKingVisibleProbe
                 // "boxes" holds only the boxes that passed TryReadBoxInfoProbe, and "boxCount"
                 // counts those, not the raw list size. Missing aggregate strings are written as
                 // "missing" or an empty string, so every key is always present.
-                Dictionary<string, object> skillData_probe = new Dictionary<string, object>
+                Dictionary<string, object> skillDataProbe = new Dictionary<string, object>
                 {
                     { "accepted", accepted },
                     { "score", score },
@@ -190,8 +190,8 @@ namespace BidKingVisibleProbe
                 };
                 // Added after construction so that the key is absent, rather than null, for
                 // non-candidate items.
-                if (aggregateCandidateOffsets != null) { skillData_probe["aggregateCandidateOffsets"] = aggregateCandidateOffsets; }
-                return skillData_probe;
+                if (aggregateCandidateOffsets != null) { skillDataProbe["aggregateCandidateOffsets"] = aggregateCandidateOffsets; }
+                return skillDataProbe;
             }
             catch (Exception ex)
             {
@@ -445,14 +445,14 @@ namespace BidKingVisibleProbe
                 // The list header is read as: items array pointer at 0x10, element count at 0x18,
                 // version at 0x1C. The backing array's length is read at its own 0x18 offset.
                 IntPtr items = ReadIntPtrAt(list, 0x10);
-                int arrayLength = ReadInt32At(list, 0x18);
+                int size = ReadInt32At(list, 0x18);
                 int version = ReadInt32At(list, 0x1C);
                 output["readable"] = true;
                 output["objectClass"] = TryReadObjectClassName(list) ?? "";
                 output["items"] = PtrString(items);
                 // "size" is the list's own count, and "arrayLength" is the backing array's length,
                 // which can be larger.
-                output["size"] = arrayLength;
+                output["size"] = size;
                 output["version"] = version;
                 if (!IsPlausiblePointer(items) || !IsReadablePointer(items, 0x20))
                 {
@@ -525,7 +525,7 @@ namespace BidKingVisibleProbe
         /// </summary>
         private static List<Dictionary<string, object>> ReadBoxInfoList(IntPtr list, int maxCount)
         {
-            List<Dictionary<string, object>> out_boxes = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> boxes = new List<Dictionary<string, object>>();
             foreach (IntPtr box in ReadObjectListPointers(list, maxCount))
             {
                 Dictionary<string, object> probe = TryReadBoxInfoProbe(box);
@@ -536,10 +536,10 @@ namespace BidKingVisibleProbe
                 object accepted;
                 if (probe.TryGetValue("accepted", out accepted) && accepted is bool && (bool)accepted)
                 {
-                    out_boxes.Add(probe);
+                    boxes.Add(probe);
                 }
             }
-            return out_boxes;
+            return boxes;
         }
 
         /// <summary>
@@ -548,10 +548,10 @@ namespace BidKingVisibleProbe
         /// </summary>
         private static List<IntPtr> ReadObjectListPointers(IntPtr list, int maxCount)
         {
-            List<IntPtr> out_ptrs = new List<IntPtr>();
+            List<IntPtr> pointers = new List<IntPtr>();
             if (!IsPlausiblePointer(list) || maxCount <= 0 || !IsReadablePointer(list, 0x20))
             {
-                return out_ptrs;
+                return pointers;
             }
 
             IntPtr items = ReadIntPtrAt(list, 0x10);
@@ -560,7 +560,7 @@ namespace BidKingVisibleProbe
             // entries. For example, 97 boxes with a cap of 96 return nothing.
             if (!IsPlausiblePointer(items) || size <= 0 || size > maxCount || !IsReadablePointer(items, 0x20))
             {
-                return out_ptrs;
+                return pointers;
             }
 
             int itemsLength = ReadInt32At(items, 0x18);
@@ -571,22 +571,22 @@ namespace BidKingVisibleProbe
             // the loop are not rechecked.
             if (n <= 0 || !IsReadablePointer(IntPtr.Add(items, 0x20), n * IntPtr.Size))
             {
-                return out_ptrs;
+                return pointers;
             }
 
             HashSet<IntPtr> seen = new HashSet<IntPtr>();
             for (int i = 0; i < n; i++)
             {
-                IntPtr box = ReadIntPtrAt(items, 0x20 + i * IntPtr.Size);
+                IntPtr item = ReadIntPtrAt(items, 0x20 + i * IntPtr.Size);
                 // Null and implausible slots, as well as repeated pointers, are skipped. For this
                 // reason the output may hold fewer than n entries.
-                if (!IsPlausiblePointer(box) || !seen.Add(box))
+                if (!IsPlausiblePointer(item) || !seen.Add(item))
                 {
                     continue;
                 }
-                out_ptrs.Add(box);
+                pointers.Add(item);
             }
-            return out_ptrs;
+            return pointers;
         }
 
         /// <summary>
@@ -669,30 +669,30 @@ namespace BidKingVisibleProbe
         /// </summary>
         private static List<int> ReadI32List(IntPtr list, int maxCount)
         {
-            List<int> out_values = new List<int>();
+            List<int> values = new List<int>();
             if (!IsPlausiblePointer(list) || maxCount <= 0 || !IsReadablePointer(list, 0x20))
             {
-                return out_values;
+                return values;
             }
 
             IntPtr items = ReadIntPtrAt(list, 0x10);
             int size = ReadInt32At(list, 0x18);
             if (!IsPlausiblePointer(items) || size <= 0 || size > maxCount || !IsReadablePointer(items, 0x20))
             {
-                return out_values;
+                return values;
             }
 
             int itemsLength = ReadInt32At(items, 0x18);
             int n = Math.Min(Math.Min(size, itemsLength), maxCount);
             if (n <= 0 || !IsReadablePointer(IntPtr.Add(items, 0x20), n * 4))
             {
-                return out_values;
+                return values;
             }
             for (int i = 0; i < n; i++)
             {
-                out_values.Add(ReadInt32At(items, 0x20 + i * 4));
+                values.Add(ReadInt32At(items, 0x20 + i * 4));
             }
-            return out_values;
+            return values;
         }
 
         /// <summary>
@@ -712,21 +712,21 @@ namespace BidKingVisibleProbe
             // Rotation swaps width and height.
             int width = size.Count > 0 ? Math.Clamp(size[0], 1, 16) : 1;
             int height = size.Count > 1 ? Math.Clamp(size[1], 1, 16) : 1;
-            int gw = rotate ? height : width;
-            int gh = rotate ? width : height;
-            for (int dy = 0; dy < gh; dy++)
+            int footprintWidth = rotate ? height : width;
+            int footprintHeight = rotate ? width : height;
+            for (int dy = 0; dy < footprintHeight; dy++)
             {
-                for (int dx = 0; dx < gw; dx++)
+                for (int dx = 0; dx < footprintWidth; dx++)
                 {
                     // For example, with pos 5, size [2,3] and rotate true, the footprint becomes 3
                     // wide and 2 high, giving cells 5, 6, 7 and then 5+W, 6+W, 7+W, where W is
                     // WarehouseWidth.
-                    int bid = pos + dy * WarehouseWidth + dx;
-                    if (bid < 0 || bid >= WarehouseMaxCells || pos % WarehouseWidth + dx >= WarehouseWidth)
+                    int cell = pos + dy * WarehouseWidth + dx;
+                    if (cell < 0 || cell >= WarehouseMaxCells || pos % WarehouseWidth + dx >= WarehouseWidth)
                     {
                         return new List<int>();
                     }
-                    cells.Add(bid);
+                    cells.Add(cell);
                 }
             }
             return cells;

@@ -397,9 +397,9 @@ public sealed partial class Plugin : BasePlugin
                         // (every tick) during burst discovery, otherwise 12 s. A 12 s delay is
                         // noticed after about six two-second waits.
                         var handlerStatus = CachedBattleHandlerStatus();
-                        var poll30sDiscoveryBurst = ShouldUseBattleHandlerBurstDiscovery(handlerStatus);
+                        var discoveryBurst = ShouldUseBattleHandlerBurstDiscovery(handlerStatus);
                         nextBattleHandlerContextScanAt = DateTime.UtcNow.AddSeconds(
-                            handlerStatus == "active" ? 90 : (poll30sDiscoveryBurst ? 2 : 12));
+                            handlerStatus == "active" ? 90 : (discoveryBurst ? 2 : 12));
                         WriteStaticRuntimeContextSnapshot($"context_heartbeat_{_runtimeSnapshotCount}");
                         WriteCachedBattleHandlerContextSnapshot($"context_heartbeat_{_runtimeSnapshotCount}");
                         WriteSafeBattleHandlerGraphScan($"context_heartbeat_{_runtimeSnapshotCount}");
