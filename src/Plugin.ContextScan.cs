@@ -247,7 +247,7 @@ public sealed partial class Plugin : BasePlugin
                     nint klass;
                     try
                     {
-                        klass = Il2CppNative.ImageGetClass(image, (UIntPtr)(uint)classIndex);
+                        klass = Il2CppNative.ImageGetClass(image, (UIntPtr)classIndex);
                     }
                     catch
                     {
@@ -877,8 +877,7 @@ public sealed partial class Plugin : BasePlugin
         }
 
         output["fields"] = DescribeFields(value, depth - 1);
-        var lists = DescribeLikelyLists(value, depth - 1);
-        output["lists"] = lists;
+        output["lists"] = DescribeLikelyLists(value, depth - 1);
         return output;
     }
 

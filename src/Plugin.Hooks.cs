@@ -58,8 +58,7 @@ namespace BidKingVisibleProbe
             }
             // The original is called between the two snapshots, so a comparison of before and
             // after shows any state the handler itself changes.
-            MethodEntryOneRefDelegate? original = plugin?._earlyBattleHandlerOneRefOriginal;
-            original?.Invoke(instance, arg0, method);
+            plugin?._earlyBattleHandlerOneRefOriginal?.Invoke(instance, arg0, method);
             if (string.IsNullOrEmpty(handlerName)) {
                 return;
             }
@@ -885,8 +884,7 @@ namespace BidKingVisibleProbe
                 }
                 // The fractional group is not optional, so only numbers with a decimal point
                 // match. For example, "avg 3.75 of 4" yields 3.75 but not 4.
-                MatchCollection matches = Regex.Matches(text, @"\d+(?:\.\d+)");
-                foreach (Match match in matches) {
+                foreach (Match match in Regex.Matches(text, @"\d+(?:\.\d+)")) {
                     if (!double.TryParse(
                             match.Value,
                             NumberStyles.Float,

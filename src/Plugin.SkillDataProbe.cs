@@ -274,8 +274,7 @@ namespace BidKingVisibleProbe
             {
                 return IntPtr.Zero;
             }
-            object value;
-            if (!probe.TryGetValue(key, out value))
+            if (!probe.TryGetValue(key, out object value))
             {
                 return IntPtr.Zero;
             }
@@ -533,8 +532,7 @@ namespace BidKingVisibleProbe
                 {
                     continue;
                 }
-                object accepted;
-                if (probe.TryGetValue("accepted", out accepted) && accepted is bool && (bool)accepted)
+                if (probe.TryGetValue("accepted", out object accepted) && accepted is true)
                 {
                     boxes.Add(probe);
                 }
@@ -753,8 +751,7 @@ namespace BidKingVisibleProbe
             {
                 return false;
             }
-            MemoryBasicInformation info;
-            UIntPtr returned = Kernel32.VirtualQuery(pointer, out info, (UIntPtr)(ulong)Marshal.SizeOf<MemoryBasicInformation>());
+            UIntPtr returned = Kernel32.VirtualQuery(pointer, out MemoryBasicInformation info, (UIntPtr)Marshal.SizeOf<MemoryBasicInformation>());
             if (returned == UIntPtr.Zero)
             {
                 return false;
@@ -771,10 +768,10 @@ namespace BidKingVisibleProbe
                 return false;
             }
             long start = pointer.ToInt64();
-            long regionBase = ((IntPtr)info.BaseAddress).ToInt64();
+            long regionBase = info.BaseAddress.ToInt64();
             // The region size is converted with checked arithmetic, so an impossible size throws
             // instead of wrapping.
-            long regionSize = checked((long)((UIntPtr)info.RegionSize).ToUInt64());
+            long regionSize = checked((long)info.RegionSize.ToUInt64());
             return start >= regionBase && start + bytes <= regionBase + regionSize;
         }
 
