@@ -515,7 +515,7 @@ namespace BidKingVisibleProbe
                     };
                 }
                 // The anchor is judged with the general cell-count check. The owner-row fallback
-                // below uses the stricter average-specific check.
+                // below uses the average-specific check, which has the same range.
                 if (IsPlausibleAggregateCellCount(integerAnchor)) {
                     return new AggregateBattleToolValueResult {
                         Value = integerAnchor,

@@ -49,7 +49,7 @@ public sealed partial class Plugin : BasePlugin
     private const int SafeBattleHandlerGraphMaxNodes = 900;
     private const int SafeBattleHandlerGraphMaxCandidates = 32;
     /// <summary>
-    /// 32 * 1024 * 1024 = 33,554,432 bytes.
+    /// 32 MiB.
     /// </summary>
     private const long ProbeLogMaxBytes = 32L * 1024L * 1024L;
 
